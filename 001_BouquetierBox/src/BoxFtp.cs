@@ -97,7 +97,7 @@ public sealed class BoxFtp(BoxConnection connection) : IAsyncDisposable
 	{
 		var client = await Client(ct);
 		var dir = directory ?? connection.Profile.NormalizedDirectory;
-		return await Logged("Auflisten", dir, async () =>
+		return await Logged<List<string>>("Auflisten", dir, async () =>
 		{
 			try
 			{

@@ -43,7 +43,7 @@ public sealed class BoxSync(BoxConnection connection)
         await using var ftp = new BoxFtp(connection);
 
         Progress?.Report(Loc.T("Verbinde mit der Box…"));
-        var filesOnBox = await ftp.ListFiles(cancellationToken: ct);
+        var filesOnBox = await ftp.ListFiles(ct: ct);
 
         var wanted = filesOnBox.Where(IsListFile).ToList();
         // The check runs before anything is written locally, so a wrong box directory leaves the
@@ -66,7 +66,7 @@ public sealed class BoxSync(BoxConnection connection)
         {
             Progress?.Report(Loc.F("Lade %@ (%@/%@)…", wanted[i], i + 1, wanted.Count));
             var local = Path.Combine(tmpDir, wanted[i]);
-            var data = await ftp.Download(wanted[i], cancellationToken: ct);
+            var data = await ftp.Download(wanted[i], ct: ct);
             await File.WriteAllBytesAsync(local, data, ct);
         }
 
@@ -77,12 +77,12 @@ public sealed class BoxSync(BoxConnection connection)
             // the next candidate, so a missing satellites.xml never fails the download.
             try
             {
-                if (!(await ftp.ListFiles(candidate, cancellationToken: ct)).Contains("satellites.xml"))
+                if (!(await ftp.ListFiles(candidate, ct: ct)).Contains("satellites.xml"))
                     continue;
 
                 Progress?.Report(Loc.T("Lade satellites.xml…"));
                 var local = Path.Combine(tmpDir, "satellites.xml");
-                var data = await ftp.Download("satellites.xml", candidate, cancellationToken: ct);
+                var data = await ftp.Download("satellites.xml", candidate, ct: ct);
                 await File.WriteAllBytesAsync(local, data, ct);
                 // The first directory that has the file wins, so /etc/enigma2 takes precedence
                 // over /etc/tuxbox.
@@ -107,7 +107,7 @@ public sealed class BoxSync(BoxConnection connection)
     /// </summary>
     public async Task<string?> Backup(BoxFtp ftp, CancellationToken ct = default)
     {
-        var names = (await ftp.ListFiles(cancellationToken: ct)).Where(IsListFile).ToList();
+        var names = (await ftp.ListFiles(ct: ct)).Where(IsListFile).ToList();
         // With no list files on the box, no folder is created and the result is null. Upload then
         // continues without a backup.
         if (names.Count == 0) return null;
@@ -122,7 +122,7 @@ public sealed class BoxSync(BoxConnection connection)
             for (var i = 0; i < names.Count; i++)
             {
                 Progress?.Report(Loc.F("Sichere %@ (%@/%@)…", names[i], i + 1, names.Count));
-                var data = await ftp.Download(names[i], cancellationToken: ct);
+                var data = await ftp.Download(names[i], ct: ct);
                 await File.WriteAllBytesAsync(Path.Combine(dest, names[i]), data, ct);
             }
         }
@@ -178,7 +178,7 @@ public sealed class BoxSync(BoxConnection connection)
         {
             // The short timeout makes an unreachable box fail the test quickly.
             await using var ftp = new BoxFtp(connection) { Timeout = TimeSpan.FromSeconds(10) };
-            var files = await ftp.ListFiles(cancellationToken: ct);
+            var files = await ftp.ListFiles(ct: ct);
             lines.Add(new TestLine(true,
                 Loc.F("FTP: Anmeldung an %@:%@ als %@ erfolgreich.", profile.Host, profile.FtpPort, profile.User.Trim())));
 
@@ -291,7 +291,7 @@ public sealed class BoxSync(BoxConnection connection)
         {
             Progress?.Report(Loc.F("Sende %@ (%@/%@)…", written[i], i + 1, written.Count));
             var data = await File.ReadAllBytesAsync(Path.Combine(WorkDir, written[i]), ct);
-            await ftp.Upload(data, written[i], cancellationToken: ct);
+            await ftp.Upload(data, written[i], ct: ct);
         }
 
         // Vom Gerät löschen, was als Ganzes verschwunden ist – und das
@@ -304,7 +304,7 @@ public sealed class BoxSync(BoxConnection connection)
             Progress?.Report(Loc.F("Lösche %@ auf der Box…", file));
             try
             {
-                await ftp.Delete(file, cancellationToken: ct);
+                await ftp.Delete(file, ct: ct);
                 list.DeletedFiles.Remove(file);
             }
             catch (BoxException ex)

@@ -104,7 +104,7 @@ public sealed class PiconSync(BoxConnection connection)
         // failed upload leaves it as it was.
         await using (var ftp = new BoxFtp(connection))
         {
-            await ftp.UploadFiles(files.Select(f => (f.source, f.name)).ToList(), plan.Directory.Trim(),
+            await ftp.UploadFiles(files.Select(f => (f.Path, f.Name)).ToList(), plan.Directory.Trim(),
                                   (done, total) => Progress?.Report(Loc.F("Lade Picons hoch %@/%@…", done, total)), ct);
         }
 

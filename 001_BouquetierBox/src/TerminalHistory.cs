@@ -1,3 +1,4 @@
+using Bouquetier.Core;
 using System.Text.Json;
 
 namespace Bouquetier.Box;

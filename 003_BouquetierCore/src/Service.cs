@@ -5,24 +5,6 @@ using System.Text.RegularExpressions;
 namespace Bouquetier.Core;
 
 /// <summary>
-/// TV or radio.
-/// </summary>
-public enum MediaKind
-{
-    Tv = 0,
-    Radio = 1,
-}
-
-/// <summary>
-/// What to do to an entry.
-/// </summary>
-public enum ServiceEditKind
-{
-    Rename = 0,
-    Delete = 1,
-}
-
-/// <summary>
 /// A service along with the tuning data it actually points at: who runs it
 /// and where the transponder sits.
 /// </summary>

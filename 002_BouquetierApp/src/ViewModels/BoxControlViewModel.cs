@@ -141,7 +141,7 @@ public partial class BoxControlViewModel : ObservableObject
             Loc.T("Laufende Aufnahmen werden unterbrochen, nicht gespeicherte Timer und der EPG-Cache können verloren gehen."),
             Loc.T("Enigma2 neu starten")))
             return;
-        await Power(WebIf.PowerState.Restart, Loc.T("Enigma2 startet neu – das dauert etwa 30 Sekunden."));
+        await Power(WebIf.PowerState.RestartGui, Loc.T("Enigma2 startet neu – das dauert etwa 30 Sekunden."));
     }
 
     [RelayCommand]
@@ -158,7 +158,7 @@ public partial class BoxControlViewModel : ObservableObject
     /// Standby is sent without confirmation.
     /// </summary>
     [RelayCommand]
-    private Task ToggleStandby() => Power(WebIf.PowerState.Standby, Loc.T("Standby umgeschaltet."));
+    private Task ToggleStandby() => Power(WebIf.PowerState.ToggleStandby, Loc.T("Standby umgeschaltet."));
 
     /// <summary>
     /// The pending message is shown before sending. Any failure is turned into ActionMessage, so

@@ -55,7 +55,7 @@ public partial class TerminalViewModel : ObservableObject
     public IReadOnlyList<string> History => _history;
 
     public IReadOnlyList<PresetItem> Presets { get; } =
-        RemoteCommand.Presets.Select(p => new PresetItem(Loc.T(p.Label), p.Command)).ToList();
+        RemoteCommand.Presets.Select(p => new PresetItem(Loc.T(p.Title), p.Command)).ToList();
 
     // ------------------------------------------------------------- Daten
     [ObservableProperty] private string _output = "";

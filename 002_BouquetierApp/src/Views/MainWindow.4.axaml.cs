@@ -11,7 +11,6 @@ namespace Bouquetier.App.Views;
 
 public partial class MainWindow : Window
 {
-    private sealed record DragPayload(string Source, IReadOnlyList<object> Items);
 
     // Converters the row templates look up by key.
     private void AddConverterResources()
@@ -54,7 +53,7 @@ public partial class MainWindow : Window
         position.Bind(ToolTip.TipProperty, new Binding("Position") { Converter = LookupConverter("PositionLabel") });
 
         var logo = new Image { Stretch = Stretch.Uniform };
-        logo.Bind(Image.SourceProperty, new Binding("LogoUrl") { Converter = LookupConverter("Picon") });
+        logo.Bind(Image.SourceProperty, new Binding("Reference") { Converter = LookupConverter("Picon") });
         var picon = new Border { Classes = { "picon" }, Child = logo };
         // The "!" prefix negates IsMarker, hiding the picon on marker rows.
         picon.Bind(Visual.IsVisibleProperty, new Binding("!IsMarker"));

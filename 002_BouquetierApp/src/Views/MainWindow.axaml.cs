@@ -37,6 +37,11 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        AddConverterResources();
+        BouquetList.ItemTemplate = ServiceTemplate();
+        EntryList.ItemTemplate = EntryTemplate();
+        ServiceList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<Service>((_, _) => BuildServiceItem());
+        PositionBox.ItemTemplate = PositionTemplate();
         WindowMemory.Attach(this, "main");
         ApplyPanes();
         ApplyTheme();
@@ -159,7 +164,7 @@ public partial class MainWindow : Window
         // Columns 1 and 3 are Auto-sized and hold the splitters. Entries always stay in column 2,
         // and only the outer panes trade places.
         Panes.ColumnDefinitions.AddRange(_panes.BouquetsRight
-            ? [services, new ColumnDefinition(GridLength.Auto), entries, new ColumnDefinition(GridLength.Auto), bouquet]
+            ? (ColumnDefinition[])[services, new ColumnDefinition(GridLength.Auto), entries, new ColumnDefinition(GridLength.Auto), bouquet]
             : [bouquet, new ColumnDefinition(GridLength.Auto), entries, new ColumnDefinition(GridLength.Auto), services]);
         Grid.SetColumn(BouquetPane, _panes.BouquetsRight ? 4 : 0);
         Grid.SetColumn(ServicePane, _panes.BouquetsRight ? 0 : 4);

@@ -10,7 +10,6 @@ using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Bouquetier.App.ViewModels;
-using Bouquetier.Core.Engine;
 
 namespace Bouquetier.App.Views;
 
