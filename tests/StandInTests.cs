@@ -1,0 +1,133 @@
+using Bouquetier.Box;
+using Bouquetier.Core;
+
+namespace Bouquetier.Tests;
+
+/// <summary>Box jobs against the stand-in box (stubs/box/start), each from its pristine tree.</summary>
+public class StandInTests
+{
+    private const string Erste = "1:0:19:2B66:437:1:C00000:0:0:0:";
+
+    public StandInTests() => StandIn.Reset();
+
+    [Fact]
+    public async Task TestConnectionReportsFtpListAndWebInterface()
+    {
+        var lines = await BoxSync.TestConnection(StandIn.Connection());
+        Assert.All(lines, l => Assert.True(l.Ok, l.Text));
+        Assert.Contains(lines, l => l.Text.Contains("lamedb5 und 3 Bouquet-Dateien"));
+        Assert.Contains(lines, l => l.Text.Contains("Stand-in box"));
+
+        var refused = await BoxSync.TestConnection(StandIn.Connection() with { Password = "falsch" });
+        Assert.All(refused, l => Assert.False(l.Ok));
+        Assert.Contains(refused, l => l.Text.Contains("Anmeldung abgelehnt"));
+    }
+
+    [Fact]
+    public async Task DownloadFillsTheBoxCopy()
+    {
+        var sync = new BoxSync(StandIn.Connection());
+        var list = await sync.Download();
+
+        Assert.Equal(["Favoriten", "Sport"], list.TvBouquets.Select(b => b.Name));
+        Assert.Equal(StandIn.OnBox("etc/enigma2/lamedb"), File.ReadAllText(Path.Combine(sync.WorkDir, "lamedb")));
+        Assert.True(File.Exists(Path.Combine(sync.WorkDir, "satellites.xml")));
+    }
+
+    [Fact]
+    public async Task UploadBacksUpSendsDeletesAndReloads()
+    {
+        var sync = new BoxSync(StandIn.Connection());
+        var list = await sync.Download();
+        list.RemoveBouquet(list.TvBouquets[1]);
+        list.RenameService(new ServiceKey(0x2b7a, 0x437, 1, 0xc00000), "ZDF Neu");
+
+        var result = await sync.Upload(list);
+
+        Assert.True(result.Reloaded, result.ReloadError);
+        Assert.True(File.Exists(Path.Combine(result.BackupPath!, "userbouquet.sport.tv")));
+        Assert.Equal(result.BackupPath, Assert.Single(sync.ListBackups()).Path);
+        Assert.False(File.Exists(Path.Combine(StandIn.Root, "etc/enigma2/userbouquet.sport.tv")));
+        Assert.DoesNotContain("sport", StandIn.OnBox("etc/enigma2/bouquets.tv"));
+        Assert.Contains("ZDF Neu", StandIn.OnBox("etc/enigma2/lamedb5"));
+        Assert.Contains("servicelistreload mode=0", StandIn.WebLog);
+        Assert.Empty(list.DeletedFiles);
+
+        var restart = await new BoxSync(StandIn.Connection() with { Profile = StandIn.Profile with { RestartAfterUpload = true } }).Upload(list);
+        Assert.True(restart.Restarted);
+        Assert.Contains("powerstate newstate=3", StandIn.WebLog);
+    }
+
+    [Fact]
+    public async Task ZapSwitchesTheBoxAndTheChangedRunningBouquetIsNamed()
+    {
+        var sync = new BoxSync(StandIn.Connection());
+        var list = await sync.Download();
+        Assert.Null(await sync.ActiveChangedBouquet(list));
+
+        await new WebIf(StandIn.Connection()).Zap(Erste);
+        Assert.Equal(Erste, await new WebIf(StandIn.Connection()).CurrentServiceReference());
+        list.TvBouquets[1].Entries.Clear();
+        Assert.Null(await sync.ActiveChangedBouquet(list));
+        list.TvBouquets[0].Entries.RemoveAt(0);
+        Assert.Equal("Favoriten", await sync.ActiveChangedBouquet(list));
+    }
+
+    [Fact]
+    public async Task PiconsComeFromTheBoxAndAPackageGoesToIt()
+    {
+        var connection = StandIn.Connection();
+        var sync = new PiconSync(connection);
+        var result = await sync.Download([Erste, "1:0:19:2B98:437:1:C00000:0:0:0:"]);
+        Assert.Equal(("/usr/share/enigma2/picon/", 2, 1, 1), (result.Directory, result.Wanted, result.Available, result.Downloaded));
+        Assert.NotNull(PiconSync.LocalFile(sync.CacheDir, Erste));
+
+        var folder = Temp.Dir("pack");
+        File.WriteAllText(Path.Combine(folder, "1_0_19_2B98_437_1_C00000_0_0_0.png"), "3sat");
+        var plan = await sync.PrepareUpload(PiconPackage.Open(folder, Temp.Dir()), ["1:0:19:2B98:437:1:C00000:0:0:0:"]);
+        Assert.Equal(1, await sync.Upload(plan));
+        Assert.Equal("3sat", StandIn.OnBox("usr/share/enigma2/picon/1_0_19_2B98_437_1_C00000_0_0_0.png"));
+        Assert.NotNull(PiconSync.LocalFile(sync.CacheDir, "1:0:19:2B98:437:1:C00000:0:0:0:"));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task RemoteCommandRunsOverTelnetAndSsh(bool ssh)
+    {
+        var output = await RemoteCommand.Run(StandIn.Connection(ssh), "ls etc/enigma2 | grep radio");
+        Assert.Equal("bouquets.radio\nuserbouquet.radio.radio", output);
+
+        var refused = StandIn.Connection(ssh) with { Password = "falsch" };
+        var error = await Assert.ThrowsAsync<BoxException>(() => RemoteCommand.Run(refused, "true"));
+        Assert.Contains("Anmeldung fehlgeschlagen", error.Message);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task TheTerminalConnectsSendsCompletesAndDisconnects(bool ssh)
+    {
+        var terminal = new TerminalController();
+        await terminal.Connect(StandIn.Connection(ssh));
+        Assert.Equal(TerminalController.Status.Connected, terminal.State);
+        await Until(() => TabCompletion.EndsWithPrompt(terminal.Text));
+
+        terminal.SendLine("cd etc; echo fertig-$((40+2))");
+        await Until(() => terminal.Text.Contains("fertig-42") && TabCompletion.EndsWithPrompt(terminal.Text));
+        var completed = await terminal.Complete("ls enig");
+        Assert.Equal("ls enigma2/", completed!.Line);
+        var listed = await terminal.Complete("ls i");
+        Assert.Equal("ls image-version ", listed!.Line);
+
+        terminal.Disconnect();
+        Assert.Equal(TerminalController.Status.Disconnected, terminal.State);
+        Assert.EndsWith("――― Verbindung beendet.\n", terminal.Text);
+    }
+
+    internal static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
+        Assert.True(condition());
+    }
+}
