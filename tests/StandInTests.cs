@@ -1,3 +1,4 @@
+using Bouquetier.App.ViewModels;
 using Bouquetier.Box;
 using Bouquetier.Core;
 
@@ -123,6 +124,65 @@ public class StandInTests
         terminal.Disconnect();
         Assert.Equal(TerminalController.Status.Disconnected, terminal.State);
         Assert.EndsWith("――― Verbindung beendet.\n", terminal.Text);
+    }
+
+    [Fact]
+    public async Task TheProgramDownloadsZapsSendsRestoresAndLoadsPicons()
+    {
+        var store = new ProfileStore(Path.Combine(Temp.Dir(), "profiles.json"));
+        store.Save(new ProfileStore.Data { Profiles = [StandIn.Profile] });
+        var credentials = new MemoryCredentialStore();
+        credentials.Write(StandIn.Profile.CredentialAccount, StandIn.Password);
+        var vm = new MainViewModel(store, credentials);
+        vm.Start(null);
+
+        await vm.DownloadFromBoxCommand.ExecuteAsync(null);
+        Assert.StartsWith("Von Stand-in geladen", vm.Status);
+        vm.SelectedEntry = vm.Entries[1];
+        await vm.ZapCommand.ExecuteAsync("entry");
+        Assert.Equal("Box auf „Das Erste HD“ umgeschaltet.", vm.Status);
+
+        vm.SelectedEntry = vm.Entries[0];
+        vm.RemoveEntryCommand.Execute(null);
+        string? asked = null;
+        vm.AskActiveBouquet = name => { asked = name; return Task.FromResult(MainViewModel.ActiveBouquetChoice.SendAnyway); };
+        await vm.UploadToBoxCommand.ExecuteAsync(null);
+        Assert.Equal("Favoriten", asked);
+        Assert.Equal("5 Dateien an Stand-in gesendet, Senderliste auf der Box neu geladen.", vm.Status);
+        Assert.DoesNotContain("Öffentlich", StandIn.OnBox("etc/enigma2/userbouquet.favourites.tv"));
+
+        await vm.RestoreBackupCommand.ExecuteAsync(Assert.Single(vm.Backups));
+        Assert.Equal("— Öffentlich-Rechtliche —", vm.Entries[0].Name);
+        Assert.Equal(1, vm.UnsentChanges);
+        vm.AskActiveBouquet = null;
+        await vm.UploadToBoxCommand.ExecuteAsync(null);
+        Assert.Contains("Öffentlich", StandIn.OnBox("etc/enigma2/userbouquet.favourites.tv"));
+        Assert.Equal(0, vm.UnsentChanges);
+
+        await vm.DownloadPiconsCommand.ExecuteAsync(null);
+        Assert.Equal("Picons aus /usr/share/enigma2/picon/: 3 neu geladen, 0 schon vorhanden, für 2 Sender gibt es auf der Box kein Logo.", vm.Status);
+    }
+
+    [Fact]
+    public async Task BoxControlShowsTheRunningServiceAndSendsPowerActions()
+    {
+        await new WebIf(StandIn.Connection()).Zap(Erste);
+        var vm = new BoxControlViewModel(StandIn.Connection());
+        await vm.RefreshStatus();
+        Assert.Equal(("Das Erste HD", 78.0, "12.40 dB", "91 %", "0"), (vm.ServiceName, vm.SnrPercent, vm.SnrDb, vm.AgcText, vm.BerText));
+
+        await vm.ToggleStandbyCommand.ExecuteAsync(null);
+        await vm.RefreshStatus();
+        Assert.Equal(("–", "–"), (vm.ServiceName, vm.SnrText));
+        await vm.ToggleStandbyCommand.ExecuteAsync(null);
+        await vm.RebootCommand.ExecuteAsync(null);
+        await vm.RestartGuiCommand.ExecuteAsync(null);
+        Assert.Equal("Enigma2 startet neu – das dauert etwa 30 Sekunden.", vm.ActionMessage);
+        Assert.EndsWith("powerstate newstate=0\npowerstate newstate=0\npowerstate newstate=2\npowerstate newstate=3\n", StandIn.WebLog);
+
+        var refused = new BoxControlViewModel(StandIn.Connection() with { Password = "falsch" });
+        await refused.RefreshStatus();
+        Assert.Equal("Box nicht erreichbar: OpenWebif hat die Anmeldung abgelehnt – Benutzer und Passwort prüfen.", refused.StatusError);
     }
 
     internal static async Task Until(Func<bool> condition)
