@@ -123,7 +123,7 @@ public class StandInTests
 
         terminal.Disconnect();
         Assert.Equal(TerminalController.Status.Disconnected, terminal.State);
-        Assert.EndsWith("――― Verbindung beendet.\n", terminal.Text);
+        Assert.Contains("\n――― Verbindung beendet.\n", terminal.Text);
     }
 
     [Fact]
