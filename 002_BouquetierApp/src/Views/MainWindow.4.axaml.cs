@@ -11,7 +11,6 @@ namespace Bouquetier.App.Views;
 
 public partial class MainWindow : Window
 {
-
     // Converters the row templates look up by key.
     private void AddConverterResources()
     {
