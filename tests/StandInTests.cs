@@ -129,15 +129,18 @@ public class StandInTests
     [Fact]
     public async Task TheProgramDownloadsZapsSendsRestoresAndLoadsPicons()
     {
-        var store = new ProfileStore(Path.Combine(Temp.Dir(), "profiles.json"));
-        store.Save(new ProfileStore.Data { Profiles = [StandIn.Profile] });
-        var credentials = new MemoryCredentialStore();
-        credentials.Write(StandIn.Profile.CredentialAccount, StandIn.Password);
+        var (store, credentials) = ProgramSettings();
+        var settings = new SettingsViewModel(store, credentials);
+        await settings.TestConnectionCommand.ExecuteAsync(null);
+        Assert.Equal(3, settings.TestResults.Count(l => l.Ok));
         var vm = new MainViewModel(store, credentials);
         vm.Start(null);
 
         await vm.DownloadFromBoxCommand.ExecuteAsync(null);
         Assert.StartsWith("Von Stand-in geladen", vm.Status);
+        var restarted = new MainViewModel(store, credentials);
+        restarted.Start(null);
+        Assert.StartsWith("Zuletzt von Stand-in geladene Liste geöffnet", restarted.Status);
         vm.SelectedEntry = vm.Entries[1];
         await vm.ZapCommand.ExecuteAsync("entry");
         Assert.Equal("Box auf „Das Erste HD“ umgeschaltet.", vm.Status);
@@ -183,6 +186,81 @@ public class StandInTests
         var refused = new BoxControlViewModel(StandIn.Connection() with { Password = "falsch" });
         await refused.RefreshStatus();
         Assert.Equal("Box nicht erreichbar: OpenWebif hat die Anmeldung abgelehnt – Benutzer und Passwort prüfen.", refused.StatusError);
+    }
+
+    /// <summary>The program's settings with the stand-in box as the active profile and its password stored.</summary>
+    private static (ProfileStore, ICredentialStore) ProgramSettings()
+    {
+        var store = new ProfileStore(Path.Combine(Temp.Dir(), "profiles.json"));
+        store.Save(new ProfileStore.Data { Profiles = [StandIn.Profile] });
+        var credentials = new MemoryCredentialStore();
+        credentials.Write(StandIn.Profile.CredentialAccount, StandIn.Password);
+        return (store, credentials);
+    }
+
+    [Fact]
+    public async Task APiconPackageIsUploadedThroughTheSelectionDialog()
+    {
+        var (store, credentials) = ProgramSettings();
+        var vm = new MainViewModel(store, credentials);
+        vm.Start(Temp.Sample());
+        var package = Temp.Dir("pack");
+        foreach (var name in new[] { "1_0_19_2B7A_437_1_C00000_0_0_0.png", "1_0_2_2F1C_437_1_C00000_0_0_0.png", "1_0_1_AAAA_1_1_0_0_0_0.png" })
+            File.WriteAllText(Path.Combine(package, name), "neu");
+        PiconUploadViewModel? dialog = null;
+        vm.ShowPiconUpload = upload => { dialog = upload; upload.OnlyMissing = true; return Task.FromResult(true); };
+
+        await vm.UploadPicons(package);
+
+        Assert.Equal("2 – davon 1 neu, 1 schon auf der Box", dialog!.MatchingText);
+        Assert.StartsWith("1 Picons nach /usr/share/enigma2/picon/ hochgeladen.", vm.Status);
+        Assert.Equal("neu", StandIn.OnBox("usr/share/enigma2/picon/1_0_2_2F1C_437_1_C00000_0_0_0.png"));
+        Assert.NotEqual("neu", StandIn.OnBox("usr/share/enigma2/picon/1_0_19_2B7A_437_1_C00000_0_0_0.png"));
+    }
+
+    [Fact]
+    public async Task TheTerminalKeepsHistoryMasksPasswordsSavesTemplatesAndInterrupts()
+    {
+        var dir = Temp.Dir();
+        var templates = new CommandTemplateStore(Path.Combine(dir, "t.json"));
+        var history = new TerminalHistory(Path.Combine(dir, "h.json"));
+        BoxProfile? saved = null;
+        var vm = new TerminalViewModel(StandIn.Connection(), p => saved = p, templates, history) { Post = a => a() };
+        vm.ViaSsh = true;
+        Assert.True(saved!.CommandViaSsh);
+        await vm.ConnectCommand.ExecuteAsync(null);
+        await Until(() => vm.IsConnected && TabCompletion.EndsWithPrompt(vm.Output));
+        Assert.Contains("(SSH)", vm.StatusText);
+
+        vm.Input = "echo eins";
+        await vm.SubmitCommand.ExecuteAsync(null);
+        vm.UsePreset(vm.Presets[0].Command);
+        vm.SaveTemplate("Laufzeit");
+        await vm.SubmitCommand.ExecuteAsync(null);
+        Assert.Equal(["echo eins", "uptime"], history.Load());
+        Assert.Equal(("Laufzeit", "uptime"), templates.Load().Select(t => (t.Name, t.Command)).Single());
+        vm.StepHistory(-1);
+        vm.StepHistory(-1);
+        Assert.Equal("echo eins", vm.Input);
+        vm.StepHistory(2);
+        Assert.Equal("", vm.Input);
+
+        vm.Input = "printf 'Password: '; read -r x; echo got-$x";
+        await vm.SubmitCommand.ExecuteAsync(null);
+        await Until(() => vm.IsPasswordPrompt);
+        Assert.Equal('•', vm.PasswordChar);
+        vm.Input = "s3cret";
+        await vm.SubmitCommand.ExecuteAsync(null);
+        await Until(() => vm.Output.Contains("got-s3cret") && TabCompletion.EndsWithPrompt(vm.Output));
+        Assert.DoesNotContain("s3cret", history.Load());
+
+        vm.Input = "sleep 30";
+        await vm.SubmitCommand.ExecuteAsync(null);
+        await Until(() => vm.Output.EndsWith("sleep 30\n"));
+        vm.InterruptCommand.Execute(null);
+        await Until(() => TabCompletion.EndsWithPrompt(vm.Output));
+        vm.DisconnectCommand.Execute(null);
+        Assert.True(vm.IsDisconnected);
     }
 
     internal static async Task Until(Func<bool> condition)
