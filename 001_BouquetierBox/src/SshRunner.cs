@@ -43,9 +43,11 @@ public sealed class SshRunner(BoxConnection connection)
             await client.ConnectAsync(timeout.Token);
             return client;
         }
-        catch (Exception exception) when (!ct.IsCancellationRequested)
+        catch (Exception exception)
         {
             client.Dispose();
+            // Bricht der Aufrufer ab, geht der Abbruch unverändert weiter.
+            if (ct.IsCancellationRequested) throw;
             throw exception switch
             {
                 SshAuthenticationException => new BoxException(Loc.T("SSH: Anmeldung fehlgeschlagen. Benutzer und Passwort prüfen."), exception),
@@ -56,11 +58,6 @@ public sealed class SshRunner(BoxConnection connection)
                     new BoxException(Loc.T("SSH: Zeitüberschreitung – keine Antwort von der Box."), exception),
                 _ => new BoxException(Loc.F("SSH: %@", exception.Message), exception),
             };
-        }
-        catch
-        {
-            client.Dispose();
-            throw;
         }
     }
 }
