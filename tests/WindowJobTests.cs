@@ -88,6 +88,10 @@ public class WindowJobTests
         void Click(string name) => window.FindControl<MenuItem>(name)!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
 
         Click("BouquetsRightItem");
+        window.UpdateLayout();
+        var width = PaneLayout.Load().BouquetWidth;
+        Click("BouquetsRightItem");
+        Assert.Equal(width, PaneLayout.Load().BouquetWidth);
         Assert.Equal(4, Grid.GetColumn(window.FindControl<Control>("BouquetPane")!));
         Click("ThemeDarkItem");
         Assert.Equal(Avalonia.Styling.ThemeVariant.Dark, Avalonia.Application.Current!.RequestedThemeVariant);
