@@ -338,6 +338,13 @@ public partial class MainWindow : Window
             var container = ContainerAt(list, e.GetPosition(list));
             if (container != null && list.ItemFromContainer(container) is BouquetRow bouquet)
             {
+                // Services dropped on the shown bouquet go to its end, as CopyToBouquet puts them
+                // at the end of any other; only entries are refused there.
+                if (drag.Source == "services" && ReferenceEquals(bouquet, vm.SelectedBouquet))
+                {
+                    vm.InsertServices(drag.Items.OfType<Service>().ToList(), bouquet.Bouquet.Entries.Count);
+                    return;
+                }
                 var refs = drag.Source == "services"
                     ? drag.Items.OfType<Service>().Select(s => s.Reference).ToList()
                     : drag.Items.OfType<EntryRow>().Select(r => r.Entry.Reference).ToList();
