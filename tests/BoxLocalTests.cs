@@ -190,6 +190,7 @@ public class BoxStoresTests
         templates.Add("Liste", "ls");
         templates.Add(" Liste ", "ls -l");
         templates.Add("", "df -h");
+        templates.Add("", "df -h");
         Assert.Equal([("Liste", "ls -l"), ("df -h", "df -h")], templates.Load().Select(t => (t.Name, t.Command)));
 
         var history = new TerminalHistory(Path.Combine(dir, "h.json"));

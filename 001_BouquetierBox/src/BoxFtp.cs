@@ -59,6 +59,11 @@ public sealed class BoxFtp(BoxConnection connection) : IAsyncDisposable
 			throw error;
 		}
 		log.Ok("FTP", "Verbunden in " + BoxLog.Seconds(watch));
+		// The client whose connection dropped is released before the new one takes its place.
+		if (_client is { } dropped)
+		{
+			await dropped.DisposeAsync();
+		}
 		_client = client;
 		return client;
 	}

@@ -58,9 +58,9 @@ public sealed class CommandTemplateStore(string file)
         var c = command.Trim();
         if (c.Length is 0) return;
         var all = Load();
-        // Names are compared exactly after trimming. A match keeps its Id and gets only the new
-        // command.
-        var i = all.FindIndex(t => t.Name == n);
+        // Names are compared exactly after trimming, an empty name as the command it stands for.
+        // A match keeps its Id and gets only the new command.
+        var i = all.FindIndex(t => t.Name == (n.Length is 0 ? c : n));
         if (i >= 0) all[i] = all[i] with { Command = c };
         else all.Add(new CommandTemplate { Name = n.Length is 0 ? c : n, Command = c });
         Save(all);

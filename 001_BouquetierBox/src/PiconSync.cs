@@ -59,11 +59,12 @@ public sealed class PiconSync(BoxConnection connection)
 
         var downloaded = 0;
         // Several references can map to the same file name, and each file is fetched only once.
-        foreach (var (remote, local) in todo.DistinctBy(t => t.local))
+        var unique = todo.DistinctBy(t => t.local).ToList();
+        foreach (var (remote, local) in unique)
         {
             ct.ThrowIfCancellationRequested();
             if (downloaded % 25 == 0)
-                Progress?.Report(Loc.F("Lade Picons … %@/%@", downloaded, todo.Count));
+                Progress?.Report(Loc.F("Lade Picons … %@/%@", downloaded, unique.Count));
 
             var data = await ftp.Download(remote, dir, ct);
             var target = Path.Combine(CacheDir, local);

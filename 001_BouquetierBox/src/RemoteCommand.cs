@@ -151,14 +151,14 @@ public sealed class TelnetRunner : IDisposable
         {
             await Send(connection.Profile.User.Trim() + "\r\n", ct);
             (buffer, matched) = await Read(Enumerable.Concat(["assword:", "incorrect", "failed"], Prompts).ToArray(),
-                                           StepTimeout, ct);
+                                           StepTimeout, ct, atEnd: true);
         }
         // This step is also reached directly when the box asks only for a password.
         if (matched.Contains("assword"))
         {
             await Send(connection.Password + "\r\n", ct);
             (buffer, matched) = await Read(Enumerable.Concat(["incorrect", "failed", "ogin:"], Prompts).ToArray(),
-                                           StepTimeout + TimeSpan.FromSeconds(5), ct);
+                                           StepTimeout + TimeSpan.FromSeconds(5), ct, atEnd: true);
         }
         // Being asked for the login again after the password counts as a rejection.
         if (matched is "incorrect" or "failed" or "ogin:")
@@ -219,10 +219,11 @@ public sealed class TelnetRunner : IDisposable
     /// <summary>
     /// Liest, bis ein Muster auftaucht. Rückgabe: alles bis inklusive dem Muster, und welches es war.
     /// Mit <paramref name="anywhere"/> wird jedes Muster überall im Text gesucht; sonst müssen
-    /// Prompts ohne „:" am Ende stehen.
+    /// Prompts ohne „:" am Ende stehen. Mit <paramref name="atEnd"/> müssen auch die übrigen Muster
+    /// am Ende stehen (bis auf Zeilenumbrüche), so dass ein „Last login:" vor dem Prompt nicht zählt.
     /// </summary>
     private async Task<(string Buffer, string Matched)> Read(string[] patterns, TimeSpan timeout,
-                                                             CancellationToken ct, bool anywhere = false)
+                                                             CancellationToken ct, bool anywhere = false, bool atEnd = false)
     {
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         cts.CancelAfter(timeout);
@@ -233,12 +234,13 @@ public sealed class TelnetRunner : IDisposable
             var text = System.Text.Encoding.UTF8.GetString([.. _buffer]);
             foreach (var pattern in patterns)
             {
-                // Patterns with ':' and the failure words may match anywhere. Shell prompts must
-                // end the text, so "root@box:~# " matches but a "# " inside output does not end
-                // the login.
+                // Patterns with ':' and the failure words may match anywhere, with atEnd only at the
+                // end but for trailing line breaks. Shell prompts must end the text, so
+                // "root@box:~# " matches but a "# " inside output does not end the login.
                 var literal = anywhere || pattern.Contains(':') || pattern is "incorrect" or "failed";
-                var index = literal ? text.IndexOf(pattern, StringComparison.Ordinal)
-                                    : (text.EndsWith(pattern, StringComparison.Ordinal) ? text.Length - pattern.Length : -1);
+                var tail = literal ? text.TrimEnd() : text;
+                var index = literal && !atEnd ? text.IndexOf(pattern, StringComparison.Ordinal)
+                                    : (tail.EndsWith(pattern, StringComparison.Ordinal) ? tail.Length - pattern.Length : -1);
                 if (index >= 0)
                 {
                     var end = index + pattern.Length;

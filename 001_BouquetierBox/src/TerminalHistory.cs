@@ -99,9 +99,10 @@ public static class SystemTerminal
             }
             else
             {
-                psi = new System.Diagnostics.ProcessStartInfo("cmd.exe");
-                var args = (new[] { "/c", "start", "Box", "ssh" }).Concat(arguments).ToArray();
-                foreach (var a in args) psi.ArgumentList.Add(a);
+                // start takes only a quoted first argument as the window title, and an argument list
+                // leaves "Box" bare, so the line is written out; SshArguments admits no spaces or quotes.
+                psi = new System.Diagnostics.ProcessStartInfo("cmd.exe",
+                    "/c start \"Box\" ssh " + string.Join(' ', arguments));
             }
         }
         else if (OperatingSystem.IsMacOS())
