@@ -84,6 +84,12 @@ public class MainViewModelTests
         Assert.Equal(5, _vm.UnsentChanges);
         SelectBouquet("Favoriten");
         Assert.Equal("Sky Sport", _vm.Entries[^1].Name);
+
+        _vm.SaveCommand.Execute(null);
+        _vm.UndoCommand.Execute(null);
+        SelectEntries(0);
+        _vm.RemoveEntryCommand.Execute(null);
+        Assert.True(_vm.HasChanges);
     }
 
     [Fact]

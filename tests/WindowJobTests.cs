@@ -110,6 +110,10 @@ public class WindowJobTests
 
         Click("ThemeAutoItem");
         Click("BouquetsLeftItem");
+        var placements = WindowMemory.Store;
+        WindowMemory.Store = new WindowPlacementStore(Temp.Dir());
         window.Close();
+        WindowMemory.Store = placements;
+        Assert.False(window.IsVisible);
     }
 }

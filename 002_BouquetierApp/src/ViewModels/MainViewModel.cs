@@ -398,7 +398,10 @@ public partial class MainViewModel : ViewModelBase
                 Loc.F("%@. Beim Öffnen der Sicherung gehen diese Änderungen verloren.", ChangesText),
                 Loc.T("Öffnen")))
             return;
+        var before = _list;
         LoadFolder(item.Path);
+        // Laden fehlgeschlagen: der Fehler bleibt im Status, die bisherige Liste unverändert.
+        if (_list == before) return;
         // Die nächste "Senden" lädt diese Sicherung zurück – also gilt sie ab hier als
         // die auf der Box liegende.
         _folder = _profile != null ? AppPaths.BoxCopy(_profile) : item.Path;
@@ -571,7 +574,8 @@ public partial class MainViewModel : ViewModelBase
                 throw new BoxException(
                     Loc.F("In „%@“ wurden keine Picons mit Service-Referenz-Namen (1_0_…png) gefunden.", package.Name));
             }
-            plan = await new PiconSync(conn) { Progress = progress }.PrepareUpload(package, references);
+            try { plan = await new PiconSync(conn) { Progress = progress }.PrepareUpload(package, references); }
+            catch { package.DiscardExtracted(); throw; }
             Status = Loc.F("Picon-Paket geöffnet: %@ Picons.", package.Files.Count);
         });
         // Plan stays null when opening failed (the exception became the status) or when another
@@ -757,8 +761,10 @@ public partial class MainViewModel : ViewModelBase
         // Only the oldest step is dropped. _position keeps counting, so the save-point distance
         // stays comparable.
         if (_undo.Count > MaxUndo) _undo.RemoveAt(0);
-        // A new edit discards the redo branch; what was undone before it can no longer be redone.
+        // A new edit discards the redo branch; what was undone before it can no longer be redone,
+        // and a save point in it can no longer be reached.
         _redo.Clear();
+        if (_savedAt > _position) _savedAt = null;
         _position++;
         HistoryChanged();
         Rebuild(bouquet?.FileName, bouquet?.Kind, selected);

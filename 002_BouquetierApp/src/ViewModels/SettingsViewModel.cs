@@ -134,15 +134,15 @@ public partial class SettingsViewModel : ViewModelBase
             var profiles = Profiles.Select(p => p.ToProfile()).ToList();
 
             // Credentials first, and only for profiles that still exist; everything else
-            // is removed from the keychain. If the profiles file then fails to save, the
-            // keychain is at worst too full – never a password without its profile.
-            foreach (var removed in previous.Where(o => profiles.All(p => p.CredentialAccount != o.CredentialAccount)))
-                _credentials.Delete(removed.CredentialAccount);
+            // is removed from the keychain once the profiles file is saved. If saving fails, the
+            // keychain is at worst too full – never a profile without its password.
             // Every remaining profile's password is written, changed or not.
             foreach (var item in Profiles)
                 _credentials.Write(item.ToProfile().CredentialAccount, item.Password);
 
             _store.Save(new ProfileStore.Data { Profiles = profiles, Active = Selected?.Id });
+            foreach (var removed in previous.Where(o => profiles.All(p => p.CredentialAccount != o.CredentialAccount)))
+                _credentials.Delete(removed.CredentialAccount);
             Error = "";
             Saved?.Invoke();
         }

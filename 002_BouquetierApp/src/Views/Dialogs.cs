@@ -104,7 +104,8 @@ public static class Dialogs
         // The asset path must match the assembly name and file location; AssetLoader.Open throws
         // if the resource is missing.
         var uri = new Uri("avares://Bouquetier.App/Assets/bouquetier-256.png");
-        var icon = new Bitmap(AssetLoader.Open(uri));
+        using var asset = AssetLoader.Open(uri);
+        var icon = new Bitmap(asset);
 
         dialog.Content = new StackPanel
         {

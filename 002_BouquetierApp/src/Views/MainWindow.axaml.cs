@@ -279,8 +279,10 @@ public partial class MainWindow : Window
         // DataContext is set below.
         vm.EntrySelectionRequested -= ApplyEntrySelection;
 
-        // The new window opens at this window's position and client size. The maximized state is
+        // The new window reads the pane layout when built, so the widths dragged here are saved
+        // first. It opens at this window's position and client size. The maximized state is
         // applied after it is shown.
+        CurrentPanes().Save();
         var main = new MainWindow
         {
             WindowStartupLocation = WindowStartupLocation.Manual,

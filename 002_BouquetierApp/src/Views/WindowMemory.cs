@@ -32,7 +32,7 @@ public sealed class WindowPlacementStore
                 ? (System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, Placement>>(File.ReadAllText(mFile)) ?? [])
                 : [];
         }
-        catch (Exception e) when (e is IOException or System.Text.Json.JsonException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
         {
             // An unreadable or broken file counts as empty, and the next Save overwrites it.
             return [];
@@ -122,7 +122,7 @@ public static class WindowMemory
             Store.Save(key, new(window.Position.X, window.Position.Y, window.ClientSize.Width, window.ClientSize.Height, false));
         }
         // Kein Grund, ein offenes Fenster am Schließen zu hindern, weil die Datei nicht zu öffnen ging.
-        catch (IOException) { }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 
     /// <summary>Gibt jedem offenen Fenster seine Standardgröße zurück und legt es mittig auf seinen Bildschirm.</summary>
