@@ -187,7 +187,7 @@ public sealed class LameDb
                 if (!edits.TryGetValue(key, out var edit))
                     output.AddRange([raw, lines[i + 1], lines[i + 2]]);
                 else if (edit.Kind == ServiceEditKind.Rename)
-                    output.AddRange([raw, edit.NewName, lines[i + 2]]);
+                    output.AddRange([raw, edit.NewName + (lines[i + 1].EndsWith('\r') ? "\r" : ""), lines[i + 2]]);
                 i += 3;
                 continue;
             }

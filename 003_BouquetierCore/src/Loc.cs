@@ -41,7 +41,9 @@ public static partial class Loc
         var dict = new Dictionary<string, string>();
         // An unsupported language falls back to German with an empty table.
         language = Supported.Contains(language) ? language : "de";
-        json ??= language == "de" ? null : EmbeddedTranslations();
+        // Only the embedded stream is opened here, so only it is disposed here.
+        using var embedded = json is null && language != "de" ? EmbeddedTranslations() : null;
+        json ??= embedded;
         if (json is not null && language != "de")
         {
             using var doc = JsonDocument.Parse(json);
