@@ -54,15 +54,15 @@ public sealed class CommandTemplateStore(string file)
     /// <summary>Legt eine Vorlage an – ohne Namen wird der Befehl selbst der Name.</summary>
     public void Add(string name, string command)
     {
-        var n = name.Trim();
         var c = command.Trim();
+        var n = name.Trim() is { Length: > 0 } given ? given : c;
         if (c.Length is 0) return;
         var all = Load();
         // Names are compared exactly after trimming, an empty name as the command it stands for.
         // A match keeps its Id and gets only the new command.
-        var i = all.FindIndex(t => t.Name == (n.Length is 0 ? c : n));
+        var i = all.FindIndex(t => t.Name == n);
         if (i >= 0) all[i] = all[i] with { Command = c };
-        else all.Add(new CommandTemplate { Name = n.Length is 0 ? c : n, Command = c });
+        else all.Add(new CommandTemplate { Name = n, Command = c });
         Save(all);
     }
 
