@@ -36,11 +36,11 @@ public class TranslationTests
         var root = Temp.RepoRoot();
         var literal = "\"(?:[^\"\\\\]|\\\\.)*\"";
         var texts = new List<string>(RemoteCommand.Presets.Select(p => p.Title));
-        var sources = Directory.GetDirectories(root, "00*").Select(part => Path.Combine(part, "src"));
+        var sources = Directory.GetDirectories(root, "Bouquetier.*");
         foreach (var file in sources.SelectMany(src => Directory.GetFiles(src, "*.cs", SearchOption.AllDirectories)))
             foreach (Match m in Regex.Matches(File.ReadAllText(file), @"Loc\.[TF]\(\s*((?:" + literal + @"\s*\+?\s*)+)"))
                 texts.Add(string.Concat(Regex.Matches(m.Groups[1].Value, literal).Select(l => JsonSerializer.Deserialize<string>(l.Value))));
-        foreach (var file in Directory.GetFiles(Path.Combine(root, "002_BouquetierApp", "src"), "*.axaml", SearchOption.AllDirectories))
+        foreach (var file in Directory.GetFiles(Path.Combine(root, "Bouquetier.App"), "*.axaml", SearchOption.AllDirectories))
             foreach (Match m in Regex.Matches(File.ReadAllText(file), @"\{(?:v|local):T\s+(?:'([^']*)'|([^}']*))\}"))
                 texts.Add(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value.Trim());
 
