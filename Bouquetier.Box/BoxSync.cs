@@ -9,7 +9,7 @@ namespace Bouquetier.Box;
 /// </summary>
 public sealed class BoxSync(BoxConnection connection)
 {
-    /// <summary>Maximale Anzahl gehaltener Sicherungen (#35).</summary>
+    /// <summary>Maximale Anzahl gehaltener Sicherungen.</summary>
     public const int MaxBackups = 30;
 
     /// <summary>
@@ -102,7 +102,7 @@ public sealed class BoxSync(BoxConnection connection)
     }
 
     /// <summary>
-    /// Legt eine Sicherung der ECHTEN Box-Kopie an (#35): Verzeichnis
+    /// Legt eine Sicherung der ECHTEN Box-Kopie an: Verzeichnis
     /// `Datum_Uhrzeit` mit lamedb, bouquets und userbouquets.
     /// </summary>
     public async Task<string?> Backup(BoxFtp ftp, CancellationToken ct = default)
@@ -137,7 +137,7 @@ public sealed class BoxSync(BoxConnection connection)
         return dest;
     }
 
-    /// <summary>Vorhandene Sicherungen, neueste zuerst (#35).</summary>
+    /// <summary>Vorhandene Sicherungen, neueste zuerst.</summary>
     public List<(string Path, DateTime Date)> ListBackups()
     {
         if (!Directory.Exists(BackupDir)) return [];
@@ -153,7 +153,7 @@ public sealed class BoxSync(BoxConnection connection)
             .ToList();
     }
 
-    /// <summary>Hält die Sicherungen unter <see cref="MaxBackups"/> (#35).</summary>
+    /// <summary>Hält die Sicherungen unter <see cref="MaxBackups"/>.</summary>
     void PruneBackups()
     {
         // The list is newest first, so only the MaxBackups newest survive. With 31 folders, the
@@ -211,7 +211,7 @@ public sealed class BoxSync(BoxConnection connection)
     }
 
     /// <summary>
-    /// Name des GEÄNDERTEN Bouquets, auf dem gerade der Sender läuft (#36) –
+    /// Name des GEÄNDERTEN Bouquets, auf dem gerade der Sender läuft –
     /// nur dann lohnt das Umschalten. Geändert im Sinne von: weicht von der
     /// BOX-Kopie ab, nicht vom Öffnen im Editor.
     /// </summary>
@@ -227,7 +227,7 @@ public sealed class BoxSync(BoxConnection connection)
             var content = await File.ReadAllTextAsync(path, ct);
             if (content != b.Serialize()) onBox.Add((b, content));
         }
-        // #73: WARUM kein Umschalten – drei getrennte Fälle (keiner geändert /
+        // WARUM kein Umschalten – drei getrennte Fälle (keiner geändert /
         // Box nicht befragbar / läuft auf keinem geänderten Bouquet), nicht
         // ein Pauschalsatz.
         var se = BoxLog.Shared;
@@ -348,9 +348,9 @@ public sealed class BoxSync(BoxConnection connection)
 
     public sealed record TestLine(bool Ok, string Text);
 
-    /// <param name="DeleteErrors">#39: Löschfehler auf der Box – die lokale
+    /// <param name="DeleteErrors">Löschfehler auf der Box – die lokale
     /// Datei ist dann weg, auf der Box liegt sie noch.</param>
-    /// <param name="Restarted">#4/#25: Neustart statt Neuladen.</param>
+    /// <param name="Restarted">Neustart statt Neuladen.</param>
     public sealed record UploadResult(
         List<string> Written, string? BackupPath, bool Reloaded, string? ReloadError,
         List<string>? DeleteErrors = null, bool Restarted = false);

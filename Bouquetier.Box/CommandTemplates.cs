@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Bouquetier.Box;
 
 /// <summary>
-/// Eine benannte Befehlsvorlage „Name → Befehl" (#28). Ersetzt die nackte
+/// Eine benannte Befehlsvorlage „Name → Befehl". Ersetzt die nackte
 /// Zeilenliste, in der ein langes OE2.6-Skript unlesbar unter einer Zeile lag.
 /// </summary>
 public sealed record CommandTemplate
@@ -17,7 +17,7 @@ public sealed record CommandTemplate
 }
 
 /// <summary>
-/// Lokaler Speicher der benannten Befehlsvorlagen (#28), JSON im App-
+/// Lokaler Speicher der benannten Befehlsvorlagen, JSON im App-
 /// Datenverzeichnis.
 /// </summary>
 public sealed class CommandTemplateStore(string file)

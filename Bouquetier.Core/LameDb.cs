@@ -122,7 +122,7 @@ public sealed class LameDb
     }
 
     /// <summary>Der mutmaßliche Sendername ist gebräuchlicher UTF-8-Mojibake, ohne
-    /// explizite Quelldaten aber nicht eindeutig (§6.4) — hier wird entschieden.</summary>
+    /// explizite Quelldaten aber nicht eindeutig — hier wird entschieden.</summary>
     private void AddService(uint sid, uint ns, uint tsid, uint onid, uint type, string name,
         string provider, bool encrypted)
     {
@@ -135,7 +135,7 @@ public sealed class LameDb
     }
 
     /// <summary>Wendet Umbenennungen/Löschungen auf den Originaltext an. Nur Zeilen,
-    /// deren Schlüssel mit den Editierungen übereinstimmen, werden verändert (§4.2).</summary>
+    /// deren Schlüssel mit den Editierungen übereinstimmen, werden verändert.</summary>
     public static string Applying(IReadOnlyDictionary<ServiceKey, ServiceEdit> edits, string text)
     {
         // With no edits the text comes back unchanged, endings included.

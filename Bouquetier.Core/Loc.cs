@@ -6,7 +6,7 @@ namespace Bouquetier.Core;
 
 /// <summary>
 /// Laufzeit-Übersetzung nach translations.json. Deutsch ist Quellsprache; fehlt eine
-/// Übersetzung, bleibt der deutsche Text stehen (§16.2).
+/// Übersetzung, bleibt der deutsche Text stehen.
 /// </summary>
 public static partial class Loc
 {
@@ -67,7 +67,7 @@ public static partial class Loc
 
     /// <summary>Übersetzt und setzt Platzhalter ein: „%@“, „%d“ usw. der Reihe nach,
     /// „%n$@“ nach Position, damit alle Oberflächen dieselbe Tabelle benutzen
-    /// können (§16.3).</summary>
+    /// können.</summary>
     public static string F(string german, params object[] args)
     {
         var translated = T(german);

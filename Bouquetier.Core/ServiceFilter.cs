@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace Bouquetier.Core;
 
 /// <summary>
-/// Arbeitsfilter für die Senderliste (§5.1). Reine Fachlogik, unabhängig von der
+/// Arbeitsfilter für die Senderliste. Reine Fachlogik, unabhängig von der
 /// Oberfläche.
 /// </summary>
 public sealed record ServiceFilter(
@@ -33,7 +33,7 @@ public sealed record ServiceFilter(
     }
 
     /// <summary>Erläutert, wie ein Suchbegriff verstanden wird, damit Platzhalter
-    /// in der Oberfläche nicht wortlos einen Filter einschränken (§0.1). Liefert
+    /// in der Oberfläche nicht wortlos einen Filter einschränken. Liefert
     /// null, wenn nichts zu erläutern ist.</summary>
     public static string? Describe(string query, string field)
     {
@@ -58,7 +58,7 @@ public sealed record ServiceFilter(
         return Loc.F("%@ ist genau „%@“", field, core);
     }
 
-    /// <summary>Platzhaltersuche mit % und * als beliebigen Teilzeichenketten (§5.1).</summary>
+    /// <summary>Platzhaltersuche mit % und * als beliebigen Teilzeichenketten.</summary>
     public static Func<string, bool> Matcher(string query)
     {
         var q = query.Trim();

@@ -1,9 +1,9 @@
 namespace Bouquetier.Core;
 
-/// <summary>Eindeutiger Schlüssel eines Senders (§5.1.1): SID:TSID:ONID:Namespace.</summary>
+/// <summary>Eindeutiger Schlüssel eines Senders: SID:TSID:ONID:Namespace.</summary>
 public readonly record struct ServiceKey(uint Sid, uint Tsid, uint Onid, uint Ns);
 
-/// <summary>Fernsehen und Radio als eigene Bouquet-Typen getrennt (§1.1).</summary>
+/// <summary>Fernsehen und Radio als eigene Bouquet-Typen getrennt.</summary>
 public enum MediaKind { Tv, Radio }
 
 /// <summary>

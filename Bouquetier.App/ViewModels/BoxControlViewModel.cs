@@ -7,7 +7,7 @@ using CommunityToolkit.Mvvm.Input;
 namespace Bouquetier.App.ViewModels;
 
 /// <summary>
-/// ViewModel of the box control window (Feature P1): shows the current title,
+/// ViewModel of the box control window: shows the current title,
 /// the reception quality as level meters (SNR, AGC, BER) and offers the
 /// remote actions standby, reboot and GUI restart. A slow poll keeps the
 /// meters live.
