@@ -230,10 +230,10 @@ public sealed class BoxSync(BoxConnection connection)
         // WARUM kein Umschalten – drei getrennte Fälle (keiner geändert /
         // Box nicht befragbar / läuft auf keinem geänderten Bouquet), nicht
         // ein Pauschalsatz.
-        var se = BoxLog.Shared;
+        var log = BoxLog.Shared;
         if (onBox.Count is 0)
         {
-            se.Info("Aktiv", "Keine geänderten Bouquets auf der Box – keine Rückfrage");
+            log.Info("Aktiv", "Keine geänderten Bouquets auf der Box – keine Rückfrage");
             return null;
         }
         var changedNames = string.Join(", ", onBox.Select(x => x.b.Name));
@@ -243,14 +243,14 @@ public sealed class BoxSync(BoxConnection connection)
         {
             // Box antwortet auf FTP, aber nicht auf HTTP: ohne Meldung bliebe
             // unsichtbar, warum nicht umgeschaltet wird
-            se.Error("Aktiv", "Laufender Sender nicht abfragbar (" + ex.Message + ") – geändert: " + changedNames);
+            log.Error("Aktiv", "Laufender Sender nicht abfragbar (" + ex.Message + ") – geändert: " + changedNames);
             return null;
         }
         // A null reference is treated as empty, which means no running service.
         var reference = ServiceRef.Normalized(current ?? "");
         if (reference.Length == 0)
         {
-            se.Info("Aktiv", "Box meldet keinen laufenden Sender – geändert: " + changedNames);
+            log.Info("Aktiv", "Box meldet keinen laufenden Sender – geändert: " + changedNames);
             return null;
         }
         // The stored file content is searched as well as the entries. This catches a service the
@@ -260,7 +260,7 @@ public sealed class BoxSync(BoxConnection connection)
             x.b.Entries.Any(e => ServiceRef.Same(e.Reference, current)) ||
             x.content.ToUpperInvariant().Contains(reference))
             .b?.Name;
-        se.Info("Aktiv", $"Laufender Sender {current} – geändert: {changedNames} → {(active is null ? "nicht betroffen" : "aktiv: " + active)}");
+        log.Info("Aktiv", $"Laufender Sender {current} – geändert: {changedNames} → {(active is null ? "nicht betroffen" : "aktiv: " + active)}");
         return active;
     }
 

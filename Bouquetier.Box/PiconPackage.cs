@@ -49,14 +49,14 @@ public sealed class PiconPackage
         Directory.CreateDirectory(dest);
         Extract(path, dest);
         // Packages may ship further archives inside their own archive; open those too
-        foreach (var guard in Directory.EnumerateFiles(dest, "*", SearchOption.AllDirectories) .Where(IsArchive).ToList())
+        foreach (var nested in Directory.EnumerateFiles(dest, "*", SearchOption.AllDirectories) .Where(IsArchive).ToList())
         {
             // The file list is fixed before this loop, so archives unpacked here are not opened
             // again: only one level of nesting. Example: "data.tar.gz" goes into "data-inhalt"
             // beside it.
-            var into = Path.Combine(Path.GetDirectoryName(guard)!, BaseName(guard) + "-inhalt");
+            var into = Path.Combine(Path.GetDirectoryName(nested)!, BaseName(nested) + "-inhalt");
             Directory.CreateDirectory(into);
-            try { Extract(guard, into); }
+            try { Extract(nested, into); }
             catch (BoxException) { } // not unpackable; taken as plain file afterwards
         }
         return new(path, dest, Scan(dest));

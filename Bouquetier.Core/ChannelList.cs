@@ -130,11 +130,11 @@ public sealed class ChannelList
         string text = File.ReadAllText(Path.Combine(directory, lamedb), Utf8);
 
         // Jede vorhandene lamedb-Datei wird mitgelesen, damit Speichern alle zurückschreibt.
-        var norms = new[] { "lamedb", "lamedb5" };
+        var databaseFiles = new[] { "lamedb", "lamedb5" };
         Dictionary<string, string> texts = [];
         // Both files are kept so that Save patches each of them. The parsed file reuses text
         // instead of being read twice.
-        foreach (var name in norms)
+        foreach (var name in databaseFiles)
             if (File.Exists(Path.Combine(directory, name)))
                 texts[name] = name == lamedb ? text : File.ReadAllText(Path.Combine(directory, name), Utf8);
 
@@ -178,9 +178,9 @@ public sealed class ChannelList
         // Writing to a .tmp file first means an interrupted write leaves the previous file intact.
         void Write(string name, string text)
         {
-            string fi = Path.Combine(directory, name);
-            File.WriteAllText(fi + ".tmp", text, Utf8);
-            File.Move(fi + ".tmp", fi, overwrite: true);
+            string path = Path.Combine(directory, name);
+            File.WriteAllText(path + ".tmp", text, Utf8);
+            File.Move(path + ".tmp", path, overwrite: true);
             written.Add(name);
         }
 
@@ -265,9 +265,9 @@ public sealed class ChannelList
         // detached from the list.
         TvBouquets.Clear();
         RadioBouquets.Clear();
-        foreach (var (name, label, kind, entries) in snapshot.Bouquets)
+        foreach (var (fileName, name, kind, entries) in snapshot.Bouquets)
         {
-            Bouquet b = new(name, label, kind);
+            Bouquet b = new(fileName, name, kind);
             b.Entries.AddRange(entries.Select(e => new BouquetEntry(e.Reference, e.Description)));
             Bouquets(kind).Add(b);
         }

@@ -1294,14 +1294,14 @@ public partial class MainViewModel : ViewModelBase
         if (wasAll) SelectedPosition = AllPositions;
         RefreshBouquets();
         RefreshServices();
-        var localeCode = Loc.Language switch
+        var languageName = Loc.Language switch
         {
             "en" => "English",
             "fr" => "Français",
             "es" => "Español",
             _ => "Deutsch",
         };
-        Status = Loc.F("Sprache: %@", localeCode);
+        Status = Loc.F("Sprache: %@", languageName);
         // An empty property name tells bindings that every property changed, so all translated
         // texts are read again.
         OnPropertyChanged(string.Empty);

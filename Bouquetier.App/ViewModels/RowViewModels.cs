@@ -12,17 +12,17 @@ public sealed class EntryRow
     // Markers display their description between dashes.
     public string Name => IsMarker ? $"— {Entry.Description} —"
                                    : (Entry.Description
-                                      ?? svc?.Name
+                                      ?? service?.Name
                                       ?? Entry.Reference);
 
-    private readonly Service? svc;
-    public EntryRow(BouquetEntry entry, Service? service) { Entry = entry; svc = service; }
+    private readonly Service? service;
+    public EntryRow(BouquetEntry entry, Service? service) { Entry = entry; this.service = service; }
     /// <summary>
     /// Stays null when no service matched, while Provider and Position fall back to empty strings.
     /// </summary>
-    public string? ServiceName => svc?.Name;
-    public string Provider => svc?.Provider ?? "";
-    public string Position => svc?.Position ?? "";
+    public string? ServiceName => service?.Name;
+    public string Provider => service?.Provider ?? "";
+    public string Position => service?.Position ?? "";
 }
 
 /// <summary>A backup file on disk.</summary>

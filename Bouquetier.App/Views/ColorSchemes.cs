@@ -30,16 +30,16 @@ public static class ColorSchemes
             _ => null,//Grau: die Theme-Standard-Akzentfarben
         };
 
-        var dark = new FluentTheme();
-        var dpal = new ColorPaletteResources();
-        var hpal = new ColorPaletteResources();
+        var newTheme = new FluentTheme();
+        var darkPalette = new ColorPaletteResources();
+        var lightPalette = new ColorPaletteResources();
         // "grau" sets no accent, so the theme's default accent stays.
-        if (accent is { } a) { dpal.Accent = a.Dunkel; hpal.Accent = a.Hell; }
+        if (accent is { } a) { darkPalette.Accent = a.Dunkel; lightPalette.Accent = a.Hell; }
 
         // Only the dark palette gets custom surfaces; the light palette changes at most its
         // accent.
         if (key is "teal" or "blau" or "gruen")
-            Surfaces(dpal,
+            Surfaces(darkPalette,
                 "#1A2030", //dunkle Hintergründe mit blaustichiger Akzentfarbe
                 "#151A28",
                 "#232A3D", //die Texteingabefelder leuchten sonst
@@ -50,14 +50,14 @@ public static class ColorSchemes
                 "#2C3550",
                 "#E8ECF4");
         else
-            Surfaces(dpal, "#202020", "#202020", "#2B2B2B", "#2E2E2E", "#3A3A3A", "#4A4A4A", "#2D2D2D", "#3A3A3A", "#ECECEC");
+            Surfaces(darkPalette, "#202020", "#202020", "#2B2B2B", "#2E2E2E", "#3A3A3A", "#4A4A4A", "#2D2D2D", "#3A3A3A", "#ECECEC");
 
-        dark.Palettes[ThemeVariant.Dark] = dpal;
-        dark.Palettes[ThemeVariant.Light] = hpal;
+        newTheme.Palettes[ThemeVariant.Dark] = darkPalette;
+        newTheme.Palettes[ThemeVariant.Light] = lightPalette;
 
         // The new theme takes the old one's index, so styles added after it still override it.
         var i = Application.Current!.Styles.IndexOf(theme);
-        Application.Current!.Styles[i] = dark;
+        Application.Current!.Styles[i] = newTheme;
     }
 
     private static void Surfaces(ColorPaletteResources p, string region, string alt,

@@ -81,8 +81,8 @@ public static class KeyNames
     /// </summary>
     private static TextBlock? FindByDefaultText(MenuItem item, KeyGesture gesture)
     {
-        string avalonia = PlatformKeyGestureConverter.ToPlatformString(gesture);
+        string defaultText = PlatformKeyGestureConverter.ToPlatformString(gesture);
         return item.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(
-            t => t.Text == avalonia && ReferenceEquals(t.TemplatedParent, item));
+            t => t.Text == defaultText && ReferenceEquals(t.TemplatedParent, item));
     }
 }

@@ -25,7 +25,7 @@ public partial class MainWindow : Window
     private IValueConverter LookupConverter(string key) => (IValueConverter)this.FindResource(key)!;
 
     // Name filling the row, with a header-styled count docked right.
-    private FuncDataTemplate<object> ServiceTemplate() => new((_, _) =>
+    private FuncDataTemplate<object> BouquetTemplate() => new((_, _) =>
     {
         var count = new TextBlock { Classes = { "header" } };
         DockPanel.SetDock(count, Dock.Right);

@@ -38,7 +38,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         AddConverterResources();
-        BouquetList.ItemTemplate = ServiceTemplate();
+        BouquetList.ItemTemplate = BouquetTemplate();
         EntryList.ItemTemplate = EntryTemplate();
         ServiceList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<Service>((_, _) => BuildServiceItem());
         PositionBox.ItemTemplate = PositionTemplate();

@@ -12,12 +12,12 @@ namespace Bouquetier.App.Views;
 /// <summary>Liest und schreibt die gemerkten Stellen aller Fenster in einer JSON-Datei.</summary>
 public sealed class WindowPlacementStore
 {
-    private readonly string mFile;
+    private readonly string _file;
 
     /// <summary>Der Name ist der Pfad der JSON-Datei.</summary>
     public WindowPlacementStore(string file)
     {
-        mFile = file;
+        _file = file;
     }
 
     /// <summary>Der Behälter aller Fenster im Datenordner.</summary>
@@ -28,8 +28,8 @@ public sealed class WindowPlacementStore
     {
         try
         {
-            return File.Exists(mFile)
-                ? (System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, Placement>>(File.ReadAllText(mFile)) ?? [])
+            return File.Exists(_file)
+                ? (System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, Placement>>(File.ReadAllText(_file)) ?? [])
                 : [];
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
@@ -45,16 +45,16 @@ public sealed class WindowPlacementStore
         // Erst den ganzen Behälter lesen, damit die anderen Fenster nicht verloren gehen.
         var placements = Load();
         placements[key] = placement;
-        Directory.CreateDirectory(Path.GetDirectoryName(mFile)!);
-        File.WriteAllText(mFile, System.Text.Json.JsonSerializer.Serialize(placements, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+        Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
+        File.WriteAllText(_file, System.Text.Json.JsonSerializer.Serialize(placements, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
     }
 
     /// <summary>Vergisst alle gemerkten Stellen.</summary>
     public void Clear()
     {
-        if (File.Exists(mFile))
+        if (File.Exists(_file))
         {
-            File.Delete(mFile);
+            File.Delete(_file);
         }
     }
 
@@ -141,12 +141,12 @@ public static class WindowMemory
             var bildschirm = window.Screens.ScreenFromWindow(window) ?? window.Screens.Primary;
             if (bildschirm is not null)
             {
-                var folge = bildschirm.WorkingArea;
+                var area = bildschirm.WorkingArea;
                 var skalierung = bildschirm.Scaling;
                 // Width and Height are in device-independent units and the working area is in
                 // pixels, so the size is scaled first. With an area 1920 wide, width 800 and
                 // scaling 1.5, the left edge is (1920 − 1200) / 2 = 360.
-                window.Position = new(folge.X + (int)((folge.Width - width * skalierung) / 2), folge.Y + (int)((folge.Height - height * skalierung) / 2));
+                window.Position = new(area.X + (int)((area.Width - width * skalierung) / 2), area.Y + (int)((area.Height - height * skalierung) / 2));
             }
         }
     }
