@@ -170,7 +170,7 @@ public partial class TerminalViewModel : ObservableObject
             if (_history.Count == 0 || _history[^1] != trimmed)
             {
                 _history.Add(trimmed);
-                if (_history.Count > 100) _history.RemoveRange(0, _history.Count - 100);
+                if (_history.Count > TerminalHistory.Limit) _history.RemoveRange(0, _history.Count - TerminalHistory.Limit);
                 _historyStore.Save(_history);
             }
         }

@@ -228,7 +228,7 @@ public partial class MainWindow : Window
         var delta = e.GetPosition(this) - start;
         // A drag starts only when one axis moves 5 px or more, e.g. a delta of (3, 4) is still a
         // click, (6, 0) is a drag.
-        if (Math.Abs(delta.X) < 5 && Math.Abs(delta.Y) < 5) return;
+        if (Math.Abs(delta.X) < DragThreshold && Math.Abs(delta.Y) < DragThreshold) return;
         // real drag: restore the multi-selection the press may have collapsed
         if (_pressSelection is { } saved && list.SelectedItems is { } live)
         {
