@@ -19,8 +19,6 @@ public sealed class BoxSync(BoxConnection connection)
     /// </summary>
     const string BackupFormat = "yyyy-MM-dd_HH-mm-ss";
 
-    BoxConnection connection = connection;
-
     /// <summary>Dateien, die überhaupt zu einer Senderliste gehören.</summary>
     public static bool IsListFile(string name) =>
         name is "lamedb" or "lamedb5" or "bouquets.tv" or "bouquets.radio" ||

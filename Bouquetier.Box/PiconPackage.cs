@@ -78,11 +78,10 @@ public sealed class PiconPackage
     /// Each file whose name yields a canonical picon name counts.</summary>
     public static Dictionary<string, string> Scan(string root)
     {
-        var order = StringComparer.Ordinal;
         var map = new Dictionary<string, string>(StringComparer.Ordinal);
         // Ordinal order makes the first hit for a name independent of how the file system
         // enumerates; TryAdd keeps that first file.
-        foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories).Order(order))
+        foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
         {
             var canonical = Picon.CanonicalName(Path.GetFileName(file));
             // Files without a canonical name are ignored, including archives kept after failing to

@@ -94,8 +94,7 @@ public static class SystemTerminal
             if (FindOnPath("wt.exe") is { } wt)
             {
                 psi = new System.Diagnostics.ProcessStartInfo(wt);
-                var args = (new[] { "new-tab", "--title", "Box", "ssh" }).Concat(arguments).ToArray();
-                foreach (var a in args) psi.ArgumentList.Add(a);
+                foreach (var a in new[] { "new-tab", "--title", "Box", "ssh" }.Concat(arguments)) psi.ArgumentList.Add(a);
             }
             else
             {
@@ -122,8 +121,7 @@ public static class SystemTerminal
         else
         {
             psi = new System.Diagnostics.ProcessStartInfo("x-terminal-emulator");
-            var args = (new[] { "-e", "ssh" }).Concat(arguments).ToArray();
-            foreach (var a in args) psi.ArgumentList.Add(a);
+            foreach (var a in new[] { "-e", "ssh" }.Concat(arguments)) psi.ArgumentList.Add(a);
         }
         psi.UseShellExecute = false;
         try

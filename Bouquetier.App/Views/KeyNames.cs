@@ -71,8 +71,8 @@ public static class KeyNames
 
         TextBlock? control = scope?.Find<TextBlock>("PART_InputGestureText")
             ?? FindByDefaultText(item, gesture);
-        if (control is TextBlock textBlock)
-            textBlock.Text = Text(gesture);
+        if (control is not null)
+            control.Text = Text(gesture);
     }
 
     /// <summary>

@@ -164,7 +164,7 @@ public partial class MainWindow : Window
         // Columns 1 and 3 are Auto-sized and hold the splitters. Entries always stay in column 2,
         // and only the outer panes trade places.
         Panes.ColumnDefinitions.AddRange(_panes.BouquetsRight
-            ? (ColumnDefinition[])[services, new ColumnDefinition(GridLength.Auto), entries, new ColumnDefinition(GridLength.Auto), bouquet]
+            ? [services, new ColumnDefinition(GridLength.Auto), entries, new ColumnDefinition(GridLength.Auto), bouquet]
             : [bouquet, new ColumnDefinition(GridLength.Auto), entries, new ColumnDefinition(GridLength.Auto), services]);
         Grid.SetColumn(BouquetPane, _panes.BouquetsRight ? 4 : 0);
         Grid.SetColumn(ServicePane, _panes.BouquetsRight ? 0 : 4);

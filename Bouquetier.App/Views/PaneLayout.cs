@@ -28,10 +28,9 @@ public sealed record PaneLayout(
     /// </summary>
     public string NormalizedTheme {
         get {
-            string theme = Theme;
             // This is an exact, case-sensitive match, so any other value, including null read from
             // the file, becomes "".
-            return theme is "hell" or "dunkel" ? Theme : "";
+            return Theme is "hell" or "dunkel" ? Theme : "";
         }
     }
     /// <summary>

@@ -114,13 +114,13 @@ public partial class TerminalWindow : Window
     {
         var items = new List<Control>();
         items.Add(Heading(Loc.T("Eingebaut")));
-        items.AddRange(vm.Presets.Select(p => (Control)Entry(p.Title, p.Command)));
+        items.AddRange(vm.Presets.Select(p => Entry(p.Title, p.Command)));
         var own = vm.Templates.Load();
         if (own.Count > 0)
         {
             items.Add(new Separator());
             items.Add(Heading(Loc.T("Eigene")));
-            items.AddRange(own.Select(t => (Control)Entry(t.Name, t.Command)));
+            items.AddRange(own.Select(t => Entry(t.Name, t.Command)));
         }
         items.Add(new Separator());
         var save = new MenuItem { Header = Loc.T("Aktuellen Befehl als Vorlage speichern…"), IsEnabled = vm.CanSaveTemplate };
