@@ -1,6 +1,4 @@
 using System.Text;
-using System.Text.Json;
-using System.Text.RegularExpressions;
 using Bouquetier.Core;
 using Renci.SshNet;
 

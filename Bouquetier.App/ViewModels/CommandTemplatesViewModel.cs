@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using Bouquetier.Box;
-using Bouquetier.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -1,7 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
-using System.IO;
-using Avalonia.Platform.Storage;
 using Bouquetier.Box;
 using Bouquetier.Core;
 using CommunityToolkit.Mvvm.ComponentModel;

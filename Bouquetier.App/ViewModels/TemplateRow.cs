@@ -1,7 +1,4 @@
-using Avalonia.Styling;
-using Bouquetier.App;
 using Bouquetier.Box;
-using Bouquetier.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Bouquetier.App.ViewModels;

@@ -1,14 +1,4 @@
-using System.Runtime.CompilerServices;
-using System.Text.Json;
-using System.Threading;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Controls.Shapes;
-using Avalonia.Data;
-using Avalonia.Input;
-using Avalonia.Markup.Xaml;
-using Avalonia.Media;
 using Bouquetier.App.ViewModels;
 
 namespace Bouquetier.App.Views;

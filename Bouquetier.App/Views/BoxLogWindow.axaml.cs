@@ -1,12 +1,8 @@
-using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.Windows.Input;
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
-using Avalonia.Layout;
-using Avalonia.Media;
 using Avalonia.Threading;
 using Bouquetier.Box;
 

@@ -1,11 +1,9 @@
-using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using System.Threading.Tasks;
 using Bouquetier.Core;
 
 namespace Bouquetier.App.Views;

@@ -1,10 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Platform;
 using Bouquetier.Box;
 
 namespace Bouquetier.App.Views;
