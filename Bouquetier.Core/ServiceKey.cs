@@ -1,14 +1,14 @@
 namespace Bouquetier.Core;
 
 /// <summary>Eindeutiger Schlüssel eines Senders: SID:TSID:ONID:Namespace.</summary>
+/// <remarks>
+/// A record struct compares all four fields, so it works as a dictionary and set key.
+/// </remarks>
 public readonly record struct ServiceKey(uint Sid, uint Tsid, uint Onid, uint Ns);
 
 /// <summary>Fernsehen und Radio als eigene Bouquet-Typen getrennt.</summary>
 public enum MediaKind { Tv, Radio }
 
-/// <summary>
-/// A record struct compares all four fields, so it works as a dictionary and set key.
-/// </summary>
 public static class MediaKinds
 {
     /// <summary>
